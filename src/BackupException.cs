@@ -1,0 +1,13 @@
+using System;
+
+namespace PELDEBEX.ServerCluster.Personal.Backup
+{
+    [Serializable]
+    public class BackupException : Exception
+    {
+        public BackupException(string message)
+            : base(message)
+        {
+        }
+    }
+}

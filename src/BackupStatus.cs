@@ -1,0 +1,8 @@
+namespace PELDEBEX.ServerCluster.Personal.Backup
+{
+    public enum BackupStatus
+    {
+        Ready,
+        InProgress
+    }
+}

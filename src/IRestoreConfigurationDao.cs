@@ -1,0 +1,9 @@
+namespace PELDEBEX.ServerCluster.Personal.Backup
+{
+    public interface IRestoreConfigurationDao
+    {
+        RestoreConfiguration Get();
+
+        void Save(RestoreConfiguration restoreConfiguration);
+    }
+}
