@@ -304,7 +304,7 @@ namespace PELDEBEX.ServerCluster.Personal.Backup
                         FireBackupProgress(new BackupEventArgs(0, StringResources.PreparingAudioVisualFile));
                     }
 
-                    _directory.Copy(copySourceFile, _prepareArchiveDirectory);
+                    _directory.Copy(copySourceFile, copySourceFile == indexFileFolder ? Path.Combine(_prepareArchiveDirectory, "Vsign") : _prepareArchiveDirectory);
                 }
 
                 var indexOtgoManifestTargetFile = Path.Combine(_prepareArchiveDirectory, "Vsign\\Otgo\\manifest.vos");
@@ -325,14 +325,14 @@ namespace PELDEBEX.ServerCluster.Personal.Backup
                     _file.Copy(vservCommonFile, vservCommonTargetFile);
                 }
 
-                // These are the staged paths that get added to the archive; the global manifest is
-                // copied into staging but is not in this list.
+                // These are the staged paths that get added to the archive.
                 var copySqlFile = new List<string>
                 {
                     Path.Combine(_prepareArchiveDirectory, "Database"),
                     Path.Combine(_prepareArchiveDirectory, "Vsign\\DB"),
                     Path.Combine(_prepareArchiveDirectory, "Attach_Files"),
-                    indexOtgoManifestTargetFile
+                    indexOtgoManifestTargetFile,
+                    indexGlobalManifestTargetFile
                 };
 
                 // Progress starts at 8 and ends at 18 when SQL Server is used: 8, then +9 = 17,
@@ -508,9 +508,9 @@ namespace PELDEBEX.ServerCluster.Personal.Backup
                     zipService.ExtractToDirectory(srcFile, productLocation, new Progress<AsyncRequestProgress>(ZipService_ExtractToDirectoryProgress));
                 }
 
-                var dstVservCommon = Path.Combine(productLocation, "Database\\VservCommon.mdf");
-                // VservCommon.mdf is present only when the archive holds it. After it is loaded
-                // into SQL Server it is deleted so it does not stay in the data folder.
+                var dstVservCommon = Path.Combine(productLocation, Constants.BACKUP_DATABASE_FILENAME);
+                // The SQL Server backup is present only when the archive holds it. After it is
+                // loaded into SQL Server it is deleted so it does not stay in the install folder.
                 if (File.Exists(dstVservCommon))
                 {
                     FireBackupProgress(new BackupEventArgs(72, StringResources.RestoreSqlServer));
@@ -518,7 +518,7 @@ namespace PELDEBEX.ServerCluster.Personal.Backup
                     File.Delete(dstVservCommon);
                 }
 
-                var dstShopMaster = Path.Combine(productLocation, "Database\\ShopMaster.mdf");
+                var dstShopMaster = Path.Combine(productLocation, Constants.SQL_CONNECTION_STRING_FILE_NAME);
                 FireBackupProgress(new BackupEventArgs(88, StringResources.RestoreSqlServer));
                 _sqlConnectionStringBackup.Restore(dstShopMaster);
                 File.Delete(dstShopMaster);
@@ -651,17 +651,14 @@ namespace PELDEBEX.ServerCluster.Personal.Backup
                 int backupProgressCurrent;
                 if (_sqlServerBackup.Enabled)
                 {
-                    // Integer arithmetic: Current / Total truncates before the scaling, so unless
-                    // Current equals Total this term is 0. Example: Current 50, Total 100 gives 0,
-                    // so the bar stays at 18 until completion.
-                    backupProgressCurrent = 18 + pr.Current / Total * 74 / 100;
+                    // Current is scaled before the division, so the bar moves from 18 to 92 with
+                    // the files.
+                    backupProgressCurrent = 18 + pr.Current * 74 / Total;
                 }
                 else
                 {
-                    // Same truncation as the SQL Server branch; the range here is 8..92 because no
-                    // SQL steps came first, so with Current 100 of Total 100 it gives 8 + 1 * 84 /
-                    // 100 = 8.
-                    backupProgressCurrent = 8 + pr.Current / Total * 84 / 100;
+                    // The range here is 8..92 because no SQL steps came first.
+                    backupProgressCurrent = 8 + pr.Current * 84 / Total;
                 }
 
                 Logger.LogInformation("ProgrammingProgress==={FileName}", programgressReport.FileName);
@@ -679,11 +676,11 @@ namespace PELDEBEX.ServerCluster.Personal.Backup
                 int backupProgressCurrent;
                 if (_sqlServerBackup.Enabled)
                 {
-                    backupProgressCurrent = 18 + pr.Current / Total * 74 / 100;
+                    backupProgressCurrent = 18 + pr.Current * 74 / Total;
                 }
                 else
                 {
-                    backupProgressCurrent = 8 + pr.Current / Total * 84 / 100;
+                    backupProgressCurrent = 8 + pr.Current * 84 / Total;
                 }
 
                 FireBackupProgress(new BackupEventArgs(backupProgressCurrent, null));
@@ -710,9 +707,8 @@ namespace PELDEBEX.ServerCluster.Personal.Backup
                 }
 
                 // Restore maps extraction onto 8..92, between the delete step at 8 and the
-                // database restore at 72; the same integer truncation applies, so 30 of 60 yields
-                // 8.
-                var restorePregressCurrent = 8 + pr.Current / Total * 84 / 100;
+                // database restore at 72.
+                var restorePregressCurrent = 8 + pr.Current * 84 / Total;
 
                 FireBackupProgress(new BackupEventArgs(restorePregressCurrent, null));
             }

@@ -105,8 +105,8 @@ namespace PELDEBEX.ServerCluster.Personal.Backup
         {
             var configXmlDoc = new XmlDocument();
             configXmlDoc.Load(configsFile);
-            // Sets the connection type to "InfloBackup" together with the new string.
-            UpdateServiceConfigWithLicense(configXmlDoc, "InfloBackup", connectionString);
+            // Sets the connection type to "SqlServer" together with the new string.
+            UpdateServiceConfigWithLicense(configXmlDoc, "SqlServer", connectionString);
             // Blanks the LocalDB executable path so the service no longer starts LocalDB; a
             // missing element is ignored.
             UpdateServiceConfigRemoveLocalDb(configXmlDoc);

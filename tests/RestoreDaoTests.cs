@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Linq;
 using PELDEBEX.Utils.Common;
 using Xunit;
 
@@ -11,18 +10,52 @@ namespace PELDEBEX.ServerCluster.Personal.Backup.Tests
         [Fact]
         public void SaveReplacesByDestinationInAnyCaseAndRemoveDeletes()
         {
-            using (var temp = new TempFolder())
+            using (var temp = new Product())
             {
                 var file = temp.File("points.json");
                 var dao = new RestoreDao(file, new FileService());
                 dao.Save(new RestoreEntity {IsFullBackup = true, Destination = temp.File("a.zip"), Size = 1});
                 dao.Save(new RestoreEntity {IsFullBackup = true, Destination = temp.File("A.ZIP"), Size = 2});
 
-                var reloaded = new RestoreDao(file, new FileService()).LoadAll();
-                Assert.Equal(2, Assert.Single(reloaded).Size);
+                Assert.Equal(2, Assert.Single(new RestoreDao(file, new FileService()).LoadAll()).Size);
 
                 dao.Remove(dao.LoadAll()[0]);
                 Assert.Empty(new RestoreDao(file, new FileService()).LoadAll());
+            }
+        }
+
+        [Fact]
+        public void LoadAllMarksAvailabilityAndFindsTheLatestFullBackupAndItsDifferentials()
+        {
+            using (var temp = new Product())
+            {
+                var file = temp.File("points.json");
+                var day = new DateTime(2026, 1, 1);
+                var dao = new RestoreDao(file, new FileService());
+                dao.Save(new RestoreEntity {IsFullBackup = true, Date = day, Destination = temp.File("old.zip", "x")});
+                dao.Save(new RestoreEntity {IsFullBackup = true, Date = day.AddDays(2), Destination = temp.File("full.zip", "x")});
+                dao.Save(new RestoreEntity {IsFullBackup = true, Date = day.AddDays(1), Destination = temp.File("gone.zip")});
+                dao.Save(new RestoreEntity {Date = day.AddDays(1.5), Destination = temp.File("d0.zip", "x"), FullBackupFile = temp.File("old.zip")});
+                dao.Save(new RestoreEntity {Date = day.AddDays(3), Destination = temp.File("d1.zip", "x"), FullBackupFile = temp.File("full.zip")});
+                dao.Save(new RestoreEntity {Date = day.AddDays(4), Destination = temp.File("d2.zip", "x"), FullBackupFile = temp.File("gone.zip")});
+
+                var reloaded = new RestoreDao(file, new FileService());
+                var points = reloaded.LoadAll();
+                Assert.Equal(new[] {RestoreStatus.Available, RestoreStatus.Available, RestoreStatus.Destroyed,
+                        RestoreStatus.Available, RestoreStatus.Available, RestoreStatus.Destroyed},
+                    new[] {points[0].Status, points[1].Status, points[2].Status, points[3].Status, points[4].Status, points[5].Status});
+                Assert.Equal(temp.File("full.zip"), reloaded.GetLatestFullBackup().Destination);
+                Assert.Equal(2, reloaded.LoadLatestDifferialCount());
+            }
+        }
+
+        [Fact]
+        public void WithNoFullBackupThereIsNoLatestFullBackup()
+        {
+            using (var temp = new Product())
+            {
+                var dao = new RestoreDao(temp.File("points.json"), new FileService());
+                Assert.Null(dao.GetLatestFullBackup());
             }
         }
     }

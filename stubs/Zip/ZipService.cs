@@ -32,11 +32,11 @@ namespace PELDEBEX.Utils.Zip
         {
             var root = Path.GetFullPath(baseFolder).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
             var entries = new List<ZipEntry>();
-            foreach (var path in paths)
+            foreach (var path in paths.Select(Path.GetFullPath))
             {
                 var files = Directory.Exists(path) ? Directory.GetFiles(path, "*", SearchOption.AllDirectories)
                     : File.Exists(path) ? new[] {path} : new string[0];
-                foreach (var file in files.Select(Path.GetFullPath))
+                foreach (var file in files)
                 {
                     var name = file.StartsWith(root, StringComparison.Ordinal) ? file.Substring(root.Length) : Path.GetFileName(file);
                     entries.Add(new ZipEntry(file, name));
