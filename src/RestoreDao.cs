@@ -46,8 +46,9 @@ namespace PELDEBEX.ServerCluster.Personal.Backup
         public void Remove(RestoreEntity restoreEntity)
         {
             LoadAll();
-            // Removes by object reference, so the entity must come from this cached list.
-            _restorePoints.Remove(restoreEntity);
+            // Removes by Destination, like Save, so an entity that came over Remoting matches too.
+            var index = FindIndex(restoreEntity.Destination);
+            if (index != -1) _restorePoints.RemoveAt(index);
             SaveAll(_restorePoints);
         }
 

@@ -1,0 +1,75 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using PELDEBEX.Library.Schedule;
+using PELDEBEX.Utils.Json;
+using PELDEBEX.Utils.Win32;
+using Xunit;
+
+namespace PELDEBEX.ServerCluster.Personal.Backup.Tests
+{
+    public class ServiceTests
+    {
+        [Fact]
+        public void ADueScheduleReachesTheAdapterWhichStartsNoBackupWithoutALicence()
+        {
+            using (var product = new Product())
+            {
+                var scheduleFile = product.File("BackupSchedule.json");
+                var due = DateTime.Now.AddMinutes(-1);
+                var target = product.File("scheduled");
+                JsonUtils.ToJsonFile(new[] {new Schedule<BackupConfiguration> {NextRun = due, Interval = TimeSpan.FromHours(1), Data = new BackupConfiguration {ForceFullBackup = true, TargetDir = target}}}, scheduleFile);
+                var program = new Program(product.Path);
+                program.ScheduleManager.Start();
+                try
+                {
+                    Assert.True(SpinWait.SpinUntil(() => JsonUtils.FromJsonFile<Schedule<BackupConfiguration>[]>(scheduleFile)[0].NextRun > DateTime.Now, 10000));
+                    Assert.Equal(due.AddHours(1), JsonUtils.FromJsonFile<Schedule<BackupConfiguration>[]>(scheduleFile)[0].NextRun);
+                    Assert.False(Directory.Exists(target));
+                    Assert.Empty(program.BackupBiz.GetState().Progresses);
+                }
+                finally
+                {
+                    program.ScheduleManager.Stop();
+                }
+            }
+        }
+
+        [Fact]
+        public void ThePublishedObjectsAnswerOverRemoting()
+        {
+            using (var world = new World())
+            {
+                var start = new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "PELDEBEX.ServerCluster.Personal.Backup.exe") + "\"")
+                    {UseShellExecute = false, RedirectStandardOutput = true, WorkingDirectory = world.Product.File("work")};
+                start.EnvironmentVariables["MONO_IOMAP"] = "all";
+                start.EnvironmentVariables[WindowsInstaller.InstallLocationVariable] = world.Product.Path;
+                using (var service = Process.Start(start))
+                {
+                    try
+                    {
+                        while (!service.StandardOutput.ReadLine().StartsWith("Personal backup service")) { }
+                        var biz = (IBackupBiz) Activator.GetObject(typeof(IBackupBiz), "ipc://" + Program.IpcPortName + "/BackupBiz");
+                        var dao = (IRestoreDao) Activator.GetObject(typeof(IRestoreDao), "ipc://" + Program.IpcPortName + "/RestoreDao");
+
+                        biz.BackupAsync(new BackupConfiguration {ForceFullBackup = true, TargetDir = world.Target});
+                        var done = false;
+                        SpinWait.SpinUntil(() => (done |= biz.GetState().Progresses.Any(p => p.IsComplete)) && biz.GetState().Status == BackupStatus.Ready, 60000);
+                        Assert.True(done && biz.GetBackupStatus().IsSuccessful);
+
+                        var point = Assert.Single(dao.LoadAll());
+                        Assert.True(File.Exists(point.Destination));
+                        dao.Remove(point);
+                        Assert.Empty(dao.LoadAll());
+                    }
+                    finally
+                    {
+                        service.Kill();
+                    }
+                }
+            }
+        }
+    }
+}
