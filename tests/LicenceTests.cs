@@ -13,6 +13,7 @@ namespace PELDEBEX.ServerCluster.Personal.Backup.Tests
             {
                 var biz = new BackupBiz(null, null, null, null, null, new FileService(), new DirectoryService());
                 Assert.False(biz.HasLicense());
+                biz.GetState();
 
                 var target = product.File("target");
                 new BackupAdapter(biz).Run(new BackupConfiguration {ForceFullBackup = true, TargetDir = target});

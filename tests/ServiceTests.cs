@@ -22,6 +22,7 @@ namespace PELDEBEX.ServerCluster.Personal.Backup.Tests
                 var target = product.File("scheduled");
                 JsonUtils.ToJsonFile(new[] {new Schedule<BackupConfiguration> {NextRun = due, Interval = TimeSpan.FromHours(1), Data = new BackupConfiguration {ForceFullBackup = true, TargetDir = target}}}, scheduleFile);
                 var program = new Program(product.Path);
+                program.BackupBiz.GetState();
                 program.ScheduleManager.Start();
                 try
                 {
