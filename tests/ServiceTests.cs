@@ -1,11 +1,9 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading;
 using PELDEBEX.Library.Schedule;
 using PELDEBEX.Utils.Json;
-using PELDEBEX.Utils.Win32;
 using Xunit;
 
 namespace PELDEBEX.ServerCluster.Personal.Backup.Tests
@@ -43,15 +41,10 @@ namespace PELDEBEX.ServerCluster.Personal.Backup.Tests
         {
             using (var world = new World())
             {
-                var start = new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "PELDEBEX.ServerCluster.Personal.Backup.exe") + "\"")
-                    {UseShellExecute = false, RedirectStandardOutput = true, WorkingDirectory = world.Product.File("work")};
-                start.EnvironmentVariables["MONO_IOMAP"] = "all";
-                start.EnvironmentVariables[WindowsInstaller.InstallLocationVariable] = world.Product.Path;
-                using (var service = Process.Start(start))
+                using (var service = World.StartMono("PELDEBEX.ServerCluster.Personal.Backup.exe", "", world.Product.File("work"), "Personal backup service"))
                 {
                     try
                     {
-                        while (!service.StandardOutput.ReadLine().StartsWith("Personal backup service")) { }
                         var biz = (IBackupBiz) Activator.GetObject(typeof(IBackupBiz), "ipc://" + Program.IpcPortName + "/BackupBiz");
                         var dao = (IRestoreDao) Activator.GetObject(typeof(IRestoreDao), "ipc://" + Program.IpcPortName + "/RestoreDao");
 

@@ -64,12 +64,18 @@ namespace PELDEBEX.ServerCluster.Personal.Backup.Tests
 
         public void StartStandIn()
         {
-            var exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SqlServerStandIn.exe");
-            var start = new ProcessStartInfo("mono", $"\"{exe}\" {Port} \"{Product.File("sql/data")}\" \"{Product.File("Depot")}\"")
-                {UseShellExecute = false, RedirectStandardOutput = true, WorkingDirectory = Product.File("sql")};
+            _standIn = StartMono("SqlServerStandIn.exe", $"{Port} \"{Product.File("sql/data")}\" \"{Product.File("Depot")}\"", Product.File("sql"), "SQL Server stand-in");
+        }
+
+        /// <summary>Runs a program of the build under Mono, with this process's environment, until it prints readyLine.</summary>
+        public static Process StartMono(string exe, string arguments, string workingDirectory, string readyLine)
+        {
+            var start = new ProcessStartInfo("mono", $"\"{Path.Combine(AppDomain.CurrentDomain.BaseDirectory, exe)}\" {arguments}")
+                {UseShellExecute = false, RedirectStandardOutput = true, WorkingDirectory = workingDirectory};
             start.EnvironmentVariables["MONO_IOMAP"] = "all";
-            _standIn = Process.Start(start);
-            _standIn.StandardOutput.ReadLine();
+            var process = Process.Start(start);
+            while (process.StandardOutput.ReadLine()?.StartsWith(readyLine) == false) { }
+            return process;
         }
 
         public void StopStandIn()

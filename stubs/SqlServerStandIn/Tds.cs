@@ -285,8 +285,10 @@ namespace StandIn.SqlServer
                 w.Write((byte) 0);
                 w.Write(1);
                 w.Write(Done(doneToken, 0x0002, 0));
+                return ((MemoryStream) w.BaseStream).ToArray();
             }
-            else if (result.Rows != null)
+
+            if (result.Rows != null)
             {
                 w.Write((byte) 0x81);
                 w.Write((ushort) 1);
@@ -310,20 +312,22 @@ namespace StandIn.SqlServer
                     }
                 }
 
-                w.Write(doneToken == 0xFE ? Done(0xFF, 0x0011, result.Rows.Count) : Done(0xFD, 0x0010, result.Rows.Count));
-            }
-
-            if (result.Error == null && (doneToken == 0xFE || result.Rows == null))
-            {
-                if (doneToken == 0xFE)
+                if (doneToken == 0xFD)
                 {
-                    w.Write((byte) 0x79);
-                    w.Write(0);
+                    w.Write(Done(0xFD, 0x0010, result.Rows.Count));
+                    return ((MemoryStream) w.BaseStream).ToArray();
                 }
 
-                w.Write(Done(doneToken, 0, 0));
+                w.Write(Done(0xFF, 0x0011, result.Rows.Count));
             }
 
+            if (doneToken == 0xFE)
+            {
+                w.Write((byte) 0x79);
+                w.Write(0);
+            }
+
+            w.Write(Done(doneToken, 0, 0));
             return ((MemoryStream) w.BaseStream).ToArray();
         }
 
