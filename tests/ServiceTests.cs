@@ -22,10 +22,23 @@ namespace PELDEBEX.ServerCluster.Personal.Backup.Tests
                 var program = new Program(product.Path);
                 program.BackupBiz.GetState();
                 program.ScheduleManager.Start();
+                DateTime? NextRun()
+                {
+                    try
+                    {
+                        // The manager may be writing the file at this moment: empty or locked reads as not yet.
+                        return JsonUtils.FromJsonFile<Schedule<BackupConfiguration>[]>(scheduleFile)?[0].NextRun;
+                    }
+                    catch (IOException)
+                    {
+                        return null;
+                    }
+                }
+
                 try
                 {
-                    Assert.True(SpinWait.SpinUntil(() => JsonUtils.FromJsonFile<Schedule<BackupConfiguration>[]>(scheduleFile)[0].NextRun > DateTime.Now, 10000));
-                    Assert.Equal(due.AddHours(1), JsonUtils.FromJsonFile<Schedule<BackupConfiguration>[]>(scheduleFile)[0].NextRun);
+                    Assert.True(SpinWait.SpinUntil(() => NextRun() > DateTime.Now, 10000));
+                    Assert.Equal(due.AddHours(1), NextRun());
                     Assert.False(Directory.Exists(target));
                     Assert.Empty(program.BackupBiz.GetState().Progresses);
                 }
