@@ -25,12 +25,9 @@ namespace PELDEBEX.ServerCluster.Personal.Backup.Tests
 
         public World()
         {
-            lock (ProductFiles)
+            if (ChannelServices.GetChannel(InfoWebServiceChannel.Scheme) == null)
             {
-                if (ChannelServices.GetChannel(InfoWebServiceChannel.Scheme) == null)
-                {
-                    ChannelServices.RegisterChannel(new InfoWebServiceChannel(false), false);
-                }
+                ChannelServices.RegisterChannel(new InfoWebServiceChannel(false), false);
             }
 
             var listener = new TcpListener(IPAddress.Loopback, 0);
