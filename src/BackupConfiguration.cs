@@ -1,5 +1,6 @@
 using System;
 using System.Data.SqlClient;
+using Newtonsoft.Json;
 
 namespace PELDEBEX.ServerCluster.Personal.Backup
 {
@@ -29,6 +30,7 @@ namespace PELDEBEX.ServerCluster.Personal.Backup
 
         public string TargetDir { get; set; }
 
+        [JsonIgnore]
         public string ConnectionString => new SqlConnectionStringBuilder
         {
             DataSource = Server ?? string.Empty,
@@ -40,6 +42,7 @@ namespace PELDEBEX.ServerCluster.Personal.Backup
         /// <summary>
         /// Remote when the server does not name this machine, as in SqlConnectionStringBackup.
         /// </summary>
+        [JsonIgnore]
         public bool IsRemoteSqlServer => Server != null && Server.IndexOf(Constants.SQL_SERVER_NAME, StringComparison.OrdinalIgnoreCase) == -1;
     }
 }

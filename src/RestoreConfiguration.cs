@@ -1,5 +1,6 @@
 using System;
 using System.Data.SqlClient;
+using Newtonsoft.Json;
 using PELDEBEX.Utils.Common;
 
 namespace PELDEBEX.ServerCluster.Personal.Backup
@@ -16,6 +17,7 @@ namespace PELDEBEX.ServerCluster.Personal.Backup
 
         public string Password { get; set; }
 
+        [JsonIgnore]
         public string ConnectionString => new SqlConnectionStringBuilder
         {
             DataSource = Server ?? string.Empty,

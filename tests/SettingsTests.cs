@@ -64,7 +64,9 @@ namespace PELDEBEX.ServerCluster.Personal.Backup.Tests
                 var restoreConnection = new SqlConnectionStringBuilder(settings.ConnectionString);
                 Assert.Equal(new[] {"dbhost\\SQL", "sa", "p@ss"}, new[] {restoreConnection.DataSource, restoreConnection.UserID, restoreConnection.Password});
 
-                dao.Save(new RestoreConfiguration {Server = "saved", Username = "admin"});
+                settings.Server = "saved";
+                dao.Save(settings);
+                Assert.DoesNotContain("p@ss", File.ReadAllText(file));
                 Assert.Equal("saved", dao.Get().Server);
             }
         }
