@@ -26,9 +26,10 @@ namespace PELDEBEX.ServerCluster.Personal.Backup
             BackupConfigurationDao = new BackupConfigurationDao(infoFloServiceConfig, Path.Combine(workFolder, "BackupConfiguration.json"));
             var sqlConnectionStringBackup = new SqlConnectionStringBackup(infoFloServiceConfig, restoreConfigurationDao);
             var sqlServerBackup = new SqlServerBackup(BackupConfigurationDao, restoreConfigurationDao);
-            RestoreDao = new RestoreDao(Path.Combine(workFolder, "RestorePoints.json"), new FileService());
+            var fileService = new FileService();
+            RestoreDao = new RestoreDao(Path.Combine(workFolder, "RestorePoints.json"), fileService);
             BackupBiz = new BackupBiz(RestoreDao, sqlServerBackup, sqlConnectionStringBackup, new BackupUtils(sqlConnectionStringBackup),
-                windowsInstaller, new FileService(), new DirectoryService());
+                windowsInstaller, fileService, new DirectoryService());
             ScheduleManager = new BackupScheduleManager(new BackupScheduleDao(Path.Combine(workFolder, "BackupSchedule.json")), new BackupAdapter(BackupBiz));
         }
 
