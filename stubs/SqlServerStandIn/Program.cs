@@ -2,7 +2,7 @@
 // service's TDS requests on 127.0.0.1 (SqlEngine says which), and stands in for the product service
 // on the SQL Server's machine by publishing the backup agent and the file transfer endpoint on the
 // InfoWebServiceIPCchannel channel.
-// Usage: SqlServerStandIn.exe <port> <data folder> <product Depot folder>
+// Usage: SqlServerStandIn.exe <port> <data folder> <product Depot folder> [--no-default-data-path]
 using System;
 using System.IO;
 using System.Net;
@@ -21,7 +21,7 @@ namespace StandIn.SqlServer
     {
         public static void Main(string[] args)
         {
-            var engine = new SqlEngine(args[1], args[2]);
+            var engine = new SqlEngine(args[1], args[2], args.Length < 4 || args[3] != "--no-default-data-path");
             ChannelServices.RegisterChannel(new InfoWebServiceChannel(true), false);
             RemotingServices.Marshal(new BackupAgentEndpoint(), "BackupAgentService");
             RemotingServices.Marshal(new FileTransferServer(), "FileTransferService");

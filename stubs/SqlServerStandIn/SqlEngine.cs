@@ -1,5 +1,5 @@
 // Part of the SQL Server stand-in: the statements and stored procedures that the backup service
-// sends. Databases are the files <name>.mdf in the data folder.
+// sends. Databases are the files <name>.mdf in the data folder, or where a restore moved them.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -13,13 +13,19 @@ namespace StandIn.SqlServer
     {
         private const RegexOptions Options = RegexOptions.IgnoreCase | RegexOptions.Singleline;
         private const string Value = @"(@\w+|'(?:[^']|'')*'|\[[^\]]+\]|\w+)";
+        private const string Database = "(?<db>" + Value + ")";
         private readonly string _dataFolder;
         private readonly string _depotFolder;
+        private readonly bool _hasDefaultDataPath;
+        private readonly Dictionary<string, string> _movedFiles = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        private readonly HashSet<string> _singleUser = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
-        public SqlEngine(string dataFolder, string depotFolder)
+        /// <param name="hasDefaultDataPath">false: serverproperty('instancedefaultdatapath') is NULL, as before SQL Server 2012.</param>
+        public SqlEngine(string dataFolder, string depotFolder, bool hasDefaultDataPath)
         {
             _dataFolder = Path.GetFullPath(dataFolder);
             _depotFolder = Path.GetFullPath(depotFolder);
+            _hasDefaultDataPath = hasDefaultDataPath;
             Directory.CreateDirectory(_dataFolder);
         }
 
@@ -49,7 +55,7 @@ namespace StandIn.SqlServer
             if ((match = Regex.Match(text, @"^select\s+cast\s*\(\s*serverproperty\s*\(\s*'instancedefaultdatapath'\s*\)\s*as\s+nvarchar\s*\(\s*\d+\s*\)\s*\)(?:\s*\+\s*" + Value + @")?\s*$", Options)).Success)
             {
                 var path = _dataFolder + Path.DirectorySeparatorChar + (match.Groups[1].Success ? Resolve(match.Groups[1].Value) : "");
-                return new SqlResult {Column = "", Rows = new List<object> {path}};
+                return new SqlResult {Column = "", Rows = new List<object> {_hasDefaultDataPath ? path : null}};
             }
 
             if ((match = Regex.Match(text, @"^backup\s+database\s+" + Value + @"\s+to\s+disk\s*=\s*" + Value, Options)).Success)
@@ -87,6 +93,7 @@ namespace StandIn.SqlServer
                     if (target.EndsWith(".mdf", StringComparison.OrdinalIgnoreCase))
                     {
                         File.Copy(backup, target, true);
+                        _movedFiles[Resolve(match.Groups[1].Value)] = Path.GetFullPath(target);
                     }
                     else
                     {
@@ -97,7 +104,57 @@ namespace StandIn.SqlServer
                 return new SqlResult();
             }
 
-            if (Regex.IsMatch(text, @"^exec\s+sp_change_users_login\s+'UPDATE_ONE'", Options))
+            // A batch of these statements runs in order, from master, until one fails.
+            var current = "master";
+            var rest = text;
+            while (rest.Length > 0)
+            {
+                Match Statement(string pattern) => Regex.Match(rest, @"^\s*(?:" + pattern + @")\s*", Options);
+                if ((match = Statement(@"use\s+" + Database)).Success)
+                {
+                    current = Resolve(match.Groups["db"].Value);
+                }
+                else if ((match = Statement(@"exec\s+sp_change_users_login\s+'UPDATE_ONE'\s*,\s*(?<user>" + Value + @")\s*,\s*" + Value)).Success)
+                {
+                    // The product's users are in its database; master holds none of them.
+                    if (current.Equals("master", StringComparison.OrdinalIgnoreCase))
+                    {
+                        return new SqlResult {Error = "Terminating this procedure. The User name '" + Resolve(match.Groups["user"].Value) + "' is absent or invalid."};
+                    }
+                }
+                else if ((match = Statement(@"alter\s+database\s+" + Database + @"\s+set\s+(?<mode>single_user|multi_user)(?:\s+with\s+rollback\s+immediate)?")).Success)
+                {
+                    if (match.Groups["mode"].Value.Equals("single_user", StringComparison.OrdinalIgnoreCase))
+                    {
+                        _singleUser.Add(Resolve(match.Groups["db"].Value));
+                    }
+                    else
+                    {
+                        _singleUser.Remove(Resolve(match.Groups["db"].Value));
+                    }
+                }
+                else if (!(match = Statement(@"dbcc\s+checkdb\s*\(\s*" + Database + @"\s*(?<repair>,\s*repair_\w+\s*)?\)")).Success
+                         && !(match = Statement(@"dbcc\s+cleantable\s*\(\s*" + Database + @"\s*,\s*" + Value + @"\s*,\s*\d+\s*\)")).Success
+                         && !(match = Statement(@"alter\s+login\s+" + Value + @"\s+with\s+password\s*=\s*" + Value)).Success)
+                {
+                    break;
+                }
+
+                var named = match.Groups["db"].Success ? Resolve(match.Groups["db"].Value) : "master";
+                if (!named.Equals("master", StringComparison.OrdinalIgnoreCase) && !File.Exists(DatabaseFile(named)))
+                {
+                    return new SqlResult {Error = "Database '" + named + "' does not exist."};
+                }
+
+                if (match.Groups["repair"].Success && !_singleUser.Contains(named))
+                {
+                    return new SqlResult {Error = "Repair statement not processed. Database needs to be in single user mode."};
+                }
+
+                rest = rest.Substring(match.Length);
+            }
+
+            if (rest.Length == 0)
             {
                 return new SqlResult();
             }
@@ -127,7 +184,7 @@ namespace StandIn.SqlServer
 
         private string DatabaseFile(string database)
         {
-            return Path.Combine(_dataFolder, database + ".mdf");
+            return _movedFiles.TryGetValue(database, out var file) ? file : Path.Combine(_dataFolder, database + ".mdf");
         }
     }
 }

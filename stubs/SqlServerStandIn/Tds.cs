@@ -304,6 +304,10 @@ namespace StandIn.SqlServer
                         w.Write((byte) 8);
                         w.Write(Convert.ToInt64(row));
                     }
+                    else if (row == null)
+                    {
+                        w.Write((ushort) 0xFFFF);
+                    }
                     else
                     {
                         var text = Encoding.Unicode.GetBytes((string) row);
