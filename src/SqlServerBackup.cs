@@ -122,7 +122,7 @@ namespace PELDEBEX.ServerCluster.Personal.Backup
                     sqlConnection.Open();
                     // 取得資料庫預設的資料位置
                     sqlcmd.CommandText = getDefaultDirectoryCommand;
-                    string serverPath = (string)sqlcmd.ExecuteScalar();
+                    string serverPath = sqlcmd.ExecuteScalar() as string;
                     if (!string.IsNullOrEmpty(serverPath))
                     {
                         dataPath = Path.GetDirectoryName(serverPath);
