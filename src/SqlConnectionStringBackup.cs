@@ -86,13 +86,15 @@ namespace PELDEBEX.ServerCluster.Personal.Backup
                         string databaseName = connectionBuilder.InitialCatalog;
 
                         // The three batches run as one command on the master connection, so each
-                        // must stay self-contained; the login and password are quoted as string
-                        // literals and the login and database as bracketed identifiers, with
-                        // embedded quotes or brackets doubled.
+                        // must stay self-contained; the user is remapped in its own database, and
+                        // the repair needs that database in single-user mode. The login and
+                        // password are quoted as string literals and the login and database as
+                        // bracketed identifiers, with embedded quotes or brackets doubled.
                         string sqlCommand = string.Format(
-                          "use master EXEC sp_change_users_login 'UPDATE_ONE', {0}, {0}" +
+                          "USE {3} EXEC sp_change_users_login 'UPDATE_ONE', {0}, {0}" +
                           "ALTER LOGIN {1} with PASSWORD = {2}" +
-                          "USE {3} DBCC CHECKDB ('REPAIR_ALLOW_DATA_LOSS') DBCC CLEANTABLE ({4},'INLSSessionSchedule',0)",
+                          "USE {3} ALTER DATABASE {3} SET SINGLE_USER WITH ROLLBACK IMMEDIATE DBCC CHECKDB ({4}, REPAIR_ALLOW_DATA_LOSS) " +
+                          "ALTER DATABASE {3} SET MULTI_USER DBCC CLEANTABLE ({4},'INLSSessionSchedule',0)",
                           QuoteString(loginName), QuoteIdentifier(loginName), QuoteString(loginPassword),
                           QuoteIdentifier(databaseName), QuoteString(databaseName));
 
