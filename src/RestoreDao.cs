@@ -72,7 +72,10 @@ namespace PELDEBEX.ServerCluster.Personal.Backup
             }
             catch (Exception)
             {
-                _restorePoints = new List<RestoreEntity>();
+                // An unreadable file is listed as empty but not cached, so Save and Remove fail
+                // instead of overwriting it.
+                _restorePoints = null;
+                return new List<RestoreEntity>();
             }
 
             return _restorePoints;
