@@ -539,6 +539,14 @@ namespace PELDEBEX.ServerCluster.Personal.Backup
             {
                 Logger.LogError(e, "Restore");
                 FireBackupError(new BackupErrorEventArgs(BackupOperation.Restore, e.Message));
+                try
+                {
+                    StartService();
+                }
+                catch (Exception ex)
+                {
+                    Logger.LogError(ex, "Restore");
+                }
             }
             finally
             {
