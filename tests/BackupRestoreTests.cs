@@ -56,6 +56,8 @@ namespace PELDEBEX.ServerCluster.Personal.Backup.Tests
                 world.Product.File("Vsign/DB/index.db", "changed");
                 File.Delete(world.Product.File("Depot/b/new.bin"));
                 File.WriteAllText(world.DatabaseFile, "database v2");
+                new RestoreConfigurationDao(new InfoFloServiceConfig(new WindowsInstaller()), world.Product.File("work/RestoreConfiguration.json"))
+                    .Save(new RestoreConfiguration {Server = "localhost," + world.Port, Username = "sa", Password = Encryption.EncryptRegistry("secret")});
                 var progress = world.Run(() => world.Program.BackupBiz.RestoreAsync(new[] {full.Destination, differential.Destination}));
 
                 Assert.DoesNotContain(progress, p => p.IsError);
@@ -69,11 +71,19 @@ namespace PELDEBEX.ServerCluster.Personal.Backup.Tests
 
                 world.Backup(true);
                 Assert.Contains(Constants.BACKUP_DATABASE_FILENAME, World.Entries(world.Program.RestoreDao.GetLatestFullBackup().Destination));
+
+                world.StopStandIn();
+                world.StartStandIn("--no-default-data-path");
+                SqlConnection.ClearAllPools();
+                var cachedDatabase = Path.Combine(Constants.DbCachePath, Constants.MDF_FILENAME);
+                Disk.SafeDelete(cachedDatabase);
+                Assert.DoesNotContain(world.Run(() => world.Program.BackupBiz.RestoreAsync(new[] {full.Destination})), p => p.IsError);
+                Assert.Equal("database v1", File.ReadAllText(cachedDatabase));
             }
         }
 
         [Fact]
-        public void CancelStopsARestoreBeforeItDeletesAnything()
+        public void CancelStopsARestoreBeforeItDeletesAnythingAndAFailedRestoreStartsTheServiceAgain()
         {
             using (var world = new World())
             {
@@ -85,6 +95,10 @@ namespace PELDEBEX.ServerCluster.Personal.Backup.Tests
                 Thread.Sleep(6000);
                 Assert.True(File.Exists(world.Product.File("Vsign/DB/index.db")));
                 Assert.DoesNotContain(biz.GetState().Progresses, p => p.Message == "Delete Files");
+
+                ServiceController.Requests.Clear();
+                Assert.Single(world.Run(() => biz.RestoreAsync(new[] {world.Product.File("missing.zip")})), p => p.IsError);
+                Assert.Equal(new[] {"Stop VserverService-InfoFlo", "Start VserverService-InfoFlo"}, ServiceController.Requests);
             }
         }
 

@@ -8,7 +8,7 @@ namespace PELDEBEX.ServerCluster.Personal.Backup.Tests
     public class RestoreDaoTests
     {
         [Fact]
-        public void SaveReplacesByDestinationInAnyCaseAndRemoveDeletes()
+        public void SaveReplacesByDestinationInAnyCaseRemoveDeletesAndAnUnreadableFileIsNotOverwritten()
         {
             using (var temp = new Product())
             {
@@ -21,6 +21,12 @@ namespace PELDEBEX.ServerCluster.Personal.Backup.Tests
 
                 dao.Remove(dao.LoadAll()[0]);
                 Assert.Empty(new RestoreDao(file, new FileService()).LoadAll());
+
+                File.WriteAllText(file, "[{\"Destination\": \"kept.zip\"}, unreadable");
+                var unreadable = new RestoreDao(file, new FileService());
+                Assert.Empty(unreadable.LoadAll());
+                Assert.ThrowsAny<Exception>(() => unreadable.Save(new RestoreEntity {Destination = temp.File("b.zip")}));
+                Assert.Contains("kept.zip", File.ReadAllText(file));
             }
         }
 

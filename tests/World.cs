@@ -51,7 +51,7 @@ namespace PELDEBEX.ServerCluster.Personal.Backup.Tests
 
         public int Port { get; }
 
-        public string ConnectionString => "Data Source=localhost," + Port + ";Initial Catalog=" + Constants.BACKUP_DATABASE_NAME + ";User ID=sa;Password=secret";
+        public string ConnectionString => "Data Source=localhost," + Port + ";Initial Catalog=" + Constants.BACKUP_DATABASE_NAME + ";User ID=shop;Password=secret";
 
         public Program Program { get; }
 
@@ -59,9 +59,9 @@ namespace PELDEBEX.ServerCluster.Personal.Backup.Tests
 
         public string DatabaseFile => Product.File("sql/data/" + Constants.BACKUP_DATABASE_NAME + ".mdf");
 
-        public void StartStandIn()
+        public void StartStandIn(string options = "")
         {
-            _standIn = StartMono("SqlServerStandIn.exe", $"{Port} \"{Product.File("sql/data")}\" \"{Product.File("Depot")}\"", Product.File("sql"), "SQL Server stand-in");
+            _standIn = StartMono("SqlServerStandIn.exe", $"{Port} \"{Product.File("sql/data")}\" \"{Product.File("Depot")}\" {options}", Product.File("sql"), "SQL Server stand-in");
         }
 
         /// <summary>Runs a program of the build under Mono, with this process's environment, until it prints readyLine.</summary>
