@@ -639,21 +639,21 @@ namespace PELDEBEX.ServerCluster.Personal.Backup
         {
             if (pr.Status == AsyncRequestStatus.Running)
             {
-                var programgressReport = (InProgressAsyncRequestProgress) pr;
+                var progressReport = (InProgressAsyncRequestProgress) pr;
 
                 var progressMsg = StringResources.PreparingProcessFile;
 
-                if (!string.IsNullOrWhiteSpace(programgressReport.FileName))
+                if (!string.IsNullOrWhiteSpace(progressReport.FileName))
                 {
-                    progressMsg = string.Format(StringResources.ProcessFiles, programgressReport.FileName, programgressReport.FileSize.FormatSize());
+                    progressMsg = string.Format(StringResources.ProcessFiles, progressReport.FileName, progressReport.FileSize.FormatSize());
                 }
 
                 // Total is forced to at least 1 so the division below never throws when the
                 // archiver reports zero items.
-                var Total = pr.Total;
+                var total = pr.Total;
                 if (pr.Total == 0)
                 {
-                    Total = 1;
+                    total = 1;
                 }
 
                 int backupProgressCurrent;
@@ -661,34 +661,34 @@ namespace PELDEBEX.ServerCluster.Personal.Backup
                 {
                     // Current is scaled before the division, so the bar moves from 18 to 92 with
                     // the files.
-                    backupProgressCurrent = 18 + pr.Current * 74 / Total;
+                    backupProgressCurrent = 18 + pr.Current * 74 / total;
                 }
                 else
                 {
                     // The range here is 8..92 because no SQL steps came first.
-                    backupProgressCurrent = 8 + pr.Current * 84 / Total;
+                    backupProgressCurrent = 8 + pr.Current * 84 / total;
                 }
 
-                Logger.LogInformation("ProgrammingProgress==={FileName}", programgressReport.FileName);
+                Logger.LogInformation("ProgrammingProgress==={FileName}", progressReport.FileName);
                 FireBackupProgress(new BackupEventArgs(backupProgressCurrent, progressMsg));
             }
             else if (pr.Status == AsyncRequestStatus.Completed || pr.Status == AsyncRequestStatus.Faulted)
 
             {
-                var Total = pr.Total;
+                var total = pr.Total;
                 if (pr.Total == 0)
                 {
-                    Total = 1;
+                    total = 1;
                 }
 
                 int backupProgressCurrent;
                 if (_sqlServerBackup.Enabled)
                 {
-                    backupProgressCurrent = 18 + pr.Current * 74 / Total;
+                    backupProgressCurrent = 18 + pr.Current * 74 / total;
                 }
                 else
                 {
-                    backupProgressCurrent = 8 + pr.Current * 84 / Total;
+                    backupProgressCurrent = 8 + pr.Current * 84 / total;
                 }
 
                 FireBackupProgress(new BackupEventArgs(backupProgressCurrent, null));
@@ -699,26 +699,26 @@ namespace PELDEBEX.ServerCluster.Personal.Backup
         {
             if (pr.Status == AsyncRequestStatus.Running)
             {
-                var programgressReport = (InProgressAsyncRequestProgress) pr;
-                if (!string.IsNullOrWhiteSpace(programgressReport.FileName))
+                var progressReport = (InProgressAsyncRequestProgress) pr;
+                if (!string.IsNullOrWhiteSpace(progressReport.FileName))
                 {
-                    var restoreMsg = string.Format(StringResources.RestoreFiles, programgressReport.FileName, programgressReport.FileSize.FormatSize());
+                    var restoreMsg = string.Format(StringResources.RestoreFiles, progressReport.FileName, progressReport.FileSize.FormatSize());
                     FireBackupProgress(new BackupEventArgs(0, restoreMsg));
                 }
             }
             else if (pr.Status == AsyncRequestStatus.Completed)
             {
-                var Total = pr.Total;
+                var total = pr.Total;
                 if (pr.Total == 0)
                 {
-                    Total = 1;
+                    total = 1;
                 }
 
                 // Restore maps extraction onto 8..92, between the delete step at 8 and the
                 // database restore at 72.
-                var restorePregressCurrent = 8 + pr.Current * 84 / Total;
+                var restoreProgressCurrent = 8 + pr.Current * 84 / total;
 
-                FireBackupProgress(new BackupEventArgs(restorePregressCurrent, null));
+                FireBackupProgress(new BackupEventArgs(restoreProgressCurrent, null));
             }
         }
 
