@@ -326,7 +326,7 @@ namespace PELDEBEX.ServerCluster.Personal.Backup
                 }
 
                 // These are the staged paths that get added to the archive.
-                var copySqlFile = new List<string>
+                var archiveFiles = new List<string>
                 {
                     Path.Combine(_prepareArchiveDirectory, "Database"),
                     Path.Combine(_prepareArchiveDirectory, "Vsign\\DB"),
@@ -338,17 +338,17 @@ namespace PELDEBEX.ServerCluster.Personal.Backup
                 // Progress starts at 8 and ends at 18 when SQL Server is used: 8, then +9 = 17,
                 // then +1 = 18. The archive progress handler starts from this same 18.
                 var progressCount = 8;
-                string backupTimestampFile = null;
+                string sqlServerBackupFile = null;
                 if (_sqlServerBackup.Enabled)
                 {
                     Logger.LogInformation("Backup sql server shopMaster");
                     FireBackupProgress(new BackupEventArgs(progressCount, StringResources.BackupSqlServer));
-                    backupTimestampFile = _sqlServerBackup.Backup();
+                    sqlServerBackupFile = _sqlServerBackup.Backup();
                     // A null result means the SQL Server backup failed; the run stops here instead
                     // of producing an archive without the database.
-                    if (backupTimestampFile != null)
+                    if (sqlServerBackupFile != null)
                     {
-                        copySqlFile.Add(backupTimestampFile);
+                        archiveFiles.Add(sqlServerBackupFile);
                     }
                     else
                     {
@@ -364,12 +364,12 @@ namespace PELDEBEX.ServerCluster.Personal.Backup
 
                     progressCount = progressCount + 9;
                     FireBackupProgress(new BackupEventArgs(progressCount, StringResources.BackupSqlServer));
-                    var vservCommonbackupTimestampFile = _sqlConnectionStringBackup.Backup();
-                    if (_file.Exists(vservCommonbackupTimestampFile))
+                    var sqlConnectionStringBackupFile = _sqlConnectionStringBackup.Backup();
+                    if (_file.Exists(sqlConnectionStringBackupFile))
                     {
-                        var backupFileName = Path.Combine(_prepareArchiveDirectory, Path.GetFileName(vservCommonbackupTimestampFile));
-                        _file.Copy(vservCommonbackupTimestampFile, backupFileName);
-                        copySqlFile.Add(backupFileName);
+                        var backupFileName = Path.Combine(_prepareArchiveDirectory, Path.GetFileName(sqlConnectionStringBackupFile));
+                        _file.Copy(sqlConnectionStringBackupFile, backupFileName);
+                        archiveFiles.Add(backupFileName);
                     }
 
                     progressCount++;
@@ -384,8 +384,8 @@ namespace PELDEBEX.ServerCluster.Personal.Backup
                     var shopMasterBackupFile = Path.Combine(_prepareArchiveDirectory, "Database\\ShopMaster.mdf");
                     _file.Copy(vservCommonFile, vservCommonbackupFile);
                     _file.Copy(shopMasterFile, shopMasterBackupFile);
-                    copySqlFile.Add(vservCommonbackupFile);
-                    copySqlFile.Add(shopMasterBackupFile);
+                    archiveFiles.Add(vservCommonbackupFile);
+                    archiveFiles.Add(shopMasterBackupFile);
                 }
 
                 FireBackupProgress(new BackupEventArgs(progressCount, StringResources.ReadingFiles));
@@ -399,9 +399,9 @@ namespace PELDEBEX.ServerCluster.Personal.Backup
                 }
 
                 Logger.LogInformation("Copy Sql File");
-                var copySqlZipEntries = copySqlFile.ToZipEntries(_prepareArchiveDirectory);
+                var archiveZipEntries = archiveFiles.ToZipEntries(_prepareArchiveDirectory);
 
-                foreach (var zipEntry in copySqlZipEntries)
+                foreach (var zipEntry in archiveZipEntries)
                 {
                     depotFiles.Add(zipEntry);
                 }
@@ -415,8 +415,8 @@ namespace PELDEBEX.ServerCluster.Personal.Backup
 
                 Logger.LogInformation("DeleteTemporaryFile");
                 // Remove the SQL Server backup file that was packed into the archive;
-                // backupTimestampFile stays null when SQL Server backup is disabled.
-                Disk.SafeDelete(backupTimestampFile);
+                // sqlServerBackupFile stays null when SQL Server backup is disabled.
+                Disk.SafeDelete(sqlServerBackupFile);
 
                 FireBackupProgress(new BackupEventArgs(92, StringResources.SaveBackupInfo));
                 // This runs after the archive is written because the record stores the archive's
@@ -508,20 +508,20 @@ namespace PELDEBEX.ServerCluster.Personal.Backup
                     zipService.ExtractToDirectory(srcFile, productLocation, new Progress<AsyncRequestProgress>(ZipService_ExtractToDirectoryProgress));
                 }
 
-                var dstVservCommon = Path.Combine(productLocation, Constants.BACKUP_DATABASE_FILENAME);
+                var dstDatabaseBackupFile = Path.Combine(productLocation, Constants.BACKUP_DATABASE_FILENAME);
                 // The SQL Server backup is present only when the archive holds it. After it is
                 // loaded into SQL Server it is deleted so it does not stay in the install folder.
-                if (File.Exists(dstVservCommon))
+                if (File.Exists(dstDatabaseBackupFile))
                 {
                     FireBackupProgress(new BackupEventArgs(72, StringResources.RestoreSqlServer));
-                    _sqlServerBackup.Restore(dstVservCommon);
-                    File.Delete(dstVservCommon);
+                    _sqlServerBackup.Restore(dstDatabaseBackupFile);
+                    File.Delete(dstDatabaseBackupFile);
                 }
 
-                var dstShopMaster = Path.Combine(productLocation, Constants.SQL_CONNECTION_STRING_FILE_NAME);
+                var dstSqlConnectionStringFile = Path.Combine(productLocation, Constants.SQL_CONNECTION_STRING_FILE_NAME);
                 FireBackupProgress(new BackupEventArgs(88, StringResources.RestoreSqlServer));
-                _sqlConnectionStringBackup.Restore(dstShopMaster);
-                File.Delete(dstShopMaster);
+                _sqlConnectionStringBackup.Restore(dstSqlConnectionStringFile);
+                File.Delete(dstSqlConnectionStringFile);
 
                 FireBackupProgress(new BackupEventArgs(92, StringResources.StartService));
                 StartService();
