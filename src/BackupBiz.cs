@@ -774,10 +774,7 @@ namespace PELDEBEX.ServerCluster.Personal.Backup
             var dstDepotFolder = Path.Combine(productLocation, "Depot");
             var dstIndexDataFolder = Path.Combine(productLocation, "Vsign\\DB");
             var dstIndexOtgoManifestFile = Path.Combine(productLocation, "Vsign\\Otgo\\manifest.vos");
-            var dstVservCommonFile = Path.Combine(productLocation, "Database\\VservCommon.mdf");
-            var dstShopMasterFile = Path.Combine(productLocation, "Database\\ShopMaster.mdf");
             var dstIndexGlobalManifestFile = Path.Combine(productLocation, "Vsign\\GLOBAL\\global-manifest.vos");
-            var dstVservCommonDataFile = Path.Combine(productLocation, "Database\\VservCommon.mdf");
             var dstAVFolder = Path.Combine(productLocation, "Attach_Files");
 
             Disk.SafeDelete(dstVservCommon);
@@ -788,10 +785,7 @@ namespace PELDEBEX.ServerCluster.Personal.Backup
             Disk.SafeDelete(dstIndexOtgoManifestFile);
             Disk.DeleteAllFiles(dstAVFolder, false);
 
-            Disk.SafeDelete(dstVservCommonFile);
-            Disk.SafeDelete(dstShopMasterFile);
             Disk.SafeDelete(dstIndexGlobalManifestFile);
-            Disk.SafeDelete(dstVservCommonDataFile);
         }
 
         private static void StopService()
