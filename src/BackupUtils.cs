@@ -25,7 +25,6 @@ namespace PELDEBEX.ServerCluster.Personal.Backup
         private bool _initialized;
         public BackupUtils(ISqlConnectionStringBackup sqlConnectionStringBackup)
         {
-            _lock = new object();
             _sqlConnectionStringBackup = sqlConnectionStringBackup;
         }
         public IList<ZipEntry> GetDepotFiles(string depotRoot, DateTime dateTime)
@@ -51,19 +50,18 @@ namespace PELDEBEX.ServerCluster.Personal.Backup
             foreach (var file in files)
             {
                 // remove \ from beginning
-                var file1 = file.TrimStart('\\');
-                var absolutePath = Path.Combine(depotRoot, file1);
+                var depotFile = file.TrimStart('\\');
+                var absolutePath = Path.Combine(depotRoot, depotFile);
                 // Rows whose file is gone from disk are skipped, so the result can be shorter than
                 // the query output.
                 if (!File.Exists(absolutePath))
                 {
-                    Logger.LogDebug("File " + file1 + " does not exist.");
+                    Logger.LogDebug("File " + depotFile + " does not exist.");
                     continue;
                 }
 
-                const string relativeBase  = AppDirectory.PWR;
                 // Archive path is the depot-relative path under AppDirectory.PWR.
-                var relativePath = Path.Combine(relativeBase, file1);
+                var relativePath = Path.Combine(AppDirectory.PWR, depotFile);
                 var zipEntry = new ZipEntry(absolutePath, relativePath);
 
                 zipEntries.Add(zipEntry);
@@ -131,11 +129,11 @@ namespace PELDEBEX.ServerCluster.Personal.Backup
             }
 
             // add connection string
-            var sqlconnectionstring = _sqlConnectionStringBackup.GetConnectionString();
+            var sqlConnectionString = _sqlConnectionStringBackup.GetConnectionString();
             Logger.LogDebug("Connection string loaded for backup database.");
             var connectionStringSettingsCollection = new ConnectionStringSettingsCollection();
             var connectionStringSettings = new ConnectionStringSettings("BackupConnection",
-                sqlconnectionstring, "System.Data.SqlClient");
+                sqlConnectionString, "System.Data.SqlClient");
             connectionStringSettingsCollection.Add(connectionStringSettings);
             var connect = Connect.InstanceOf();
             connect.Config(Database.Access.DatabaseType.MsSql, connectionStringSettingsCollection);
