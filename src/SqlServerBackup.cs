@@ -102,7 +102,7 @@ namespace PELDEBEX.ServerCluster.Personal.Backup
         }
 
         /// <summary>
-        /// 還愿資料庫
+        /// 還原資料庫
         /// </summary>
         /// <param name="backupFile"></param>
         public void Restore(string backupFile)
@@ -184,7 +184,7 @@ namespace PELDEBEX.ServerCluster.Personal.Backup
         }
 
         /// <summary>
-        /// 取得遠端數據了伺服的主機名
+        /// 取得遠端資料庫伺服器的主機名
         /// </summary>
         private string GetMachineName()
         {
