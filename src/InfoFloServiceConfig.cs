@@ -113,12 +113,12 @@ namespace PELDEBEX.ServerCluster.Personal.Backup
             configXmlDoc.Save(configsFile);
         }
 
-        private static void UpdateServiceConfigWithLicense(XmlNode configXmlDoc, string name, string connectionString)
+        private static void UpdateServiceConfigWithLicense(XmlNode configXmlDoc, string connectionType, string connectionString)
         {
             var appSettingsNode = configXmlDoc.SelectSingleNode("descendant::configuration/appSettings");
             if (appSettingsNode is XmlElement eleAppSettings)
             {
-                eleAppSettings.SetAttribute("connectionType", name);
+                eleAppSettings.SetAttribute("connectionType", connectionType);
                 eleAppSettings.SetAttribute("connectionString", connectionString);
             }
         }

@@ -68,7 +68,7 @@ namespace PELDEBEX.ServerCluster.Personal.Backup
                     ? JsonUtils.FromJsonFile<IList<RestoreEntity>>(_restorePointFileName)
                     : new List<RestoreEntity>();
 
-                PopulateAvailablity();
+                PopulateAvailability();
             }
             catch (Exception)
             {
@@ -112,8 +112,7 @@ namespace PELDEBEX.ServerCluster.Personal.Backup
             var restorePoints = LoadAll();
             // Counts differentials newer than the latest full backup; throws when no full backup
             // exists.
-            var retVal = restorePoints.Where(restoreEntity => !restoreEntity.IsFullBackup).Count(restoreEntity => restoreEntity.Date > latestFullBackup.Date);
-            return retVal;
+            return restorePoints.Where(restoreEntity => !restoreEntity.IsFullBackup).Count(restoreEntity => restoreEntity.Date > latestFullBackup.Date);
         }
 
         private int FindIndex(string destination)
@@ -133,7 +132,7 @@ namespace PELDEBEX.ServerCluster.Personal.Backup
         /// <summary>
         /// A differential is available only if both its own file and its full backup file exist.
         /// </summary>
-        private void PopulateAvailablity()
+        private void PopulateAvailability()
         {
             foreach (var restoreEntity in _restorePoints)
             {

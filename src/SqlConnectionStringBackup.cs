@@ -119,8 +119,7 @@ namespace PELDEBEX.ServerCluster.Personal.Backup
                 }
             }
 
-            string result = connectionBuilder.ToString();
-            this.infoFloServiceConfig.WriteSqlServerConnectionString(result);
+            this.infoFloServiceConfig.WriteSqlServerConnectionString(connectionBuilder.ToString());
         }
 
         /// <summary>
@@ -146,12 +145,12 @@ namespace PELDEBEX.ServerCluster.Personal.Backup
         /// <summary>
         /// 是否遠端資料庫。原則上為 InfoFlo Server(localhost 或電腦名稱)都表示為本機資料庫，否則就視為遠端資料庫。
         /// </summary>
-        private static bool IsRemoteSqlServer(SqlConnectionStringBuilder o)
+        private static bool IsRemoteSqlServer(SqlConnectionStringBuilder connectionStringBuilder)
         {
             // A data source is local when it contains the server name anywhere,
             // case-insensitively, so "Host\Instance" counts as local; a null builder is never
             // remote.
-            return o != null && o.DataSource.IndexOf(Constants.SQL_SERVER_NAME, System.StringComparison.OrdinalIgnoreCase) == -1;
+            return connectionStringBuilder != null && connectionStringBuilder.DataSource.IndexOf(Constants.SQL_SERVER_NAME, System.StringComparison.OrdinalIgnoreCase) == -1;
         }
 
         /// <summary>
